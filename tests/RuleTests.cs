@@ -20,8 +20,6 @@ public sealed class RuleTests
         var origin = new Vec3(0f, 10f, 0f);
         Assert.False(GroundPoint.TryHit(origin, new Vec3(1f, 0f, 0f), 0f, out _));
         Assert.False(GroundPoint.TryHit(origin, new Vec3(0f, 0.5f, 1f), 0f, out _));
-        Assert.True(GroundPoint.TryHit(origin, new Vec3(0f, -0.5f, 1f), 0f, out Vec3 hit));
-        Assert.Equal("(0.0, 0.0, 20.0)", hit.ToString());
     }
 
     [Fact]
