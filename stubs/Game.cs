@@ -124,7 +124,7 @@ public static class Arena
 
     private static void Send(string message)
     {
-        foreach (var b in GameObject.Live.ToList().SelectMany(g => g.Components).OfType<MonoBehaviour>())
+        foreach (var b in GameObject.LiveComponents.OfType<MonoBehaviour>())
             b.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(b, null);
     }
 }

@@ -35,7 +35,7 @@ namespace UnityEngine
 
         /// <summary>The first live component of the type, or null.</summary>
         public static Object? FindAnyObjectByType(Il2CppSystem.Type type) =>
-            GameObject.Live.SelectMany(g => g.Components).FirstOrDefault(type.ManagedType.IsInstanceOfType);
+            GameObject.LiveComponents.FirstOrDefault(type.ManagedType.IsInstanceOfType);
 
         /// <summary>Keeps the object when a new scene is loaded.</summary>
         public static void DontDestroyOnLoad(GameObject target) => target.KeptOnLoad = true;
@@ -45,6 +45,8 @@ namespace UnityEngine
     {
         /// <summary>Every object of the scene, in the order they were made.</summary>
         internal static readonly List<GameObject> Live = new List<GameObject>();
+        /// <summary>The components of every live object, taken before any of them runs.</summary>
+        internal static IEnumerable<Component> LiveComponents => Live.ToList().SelectMany(g => g.Components);
         internal readonly List<Component> Components = new List<Component>();
         internal bool KeptOnLoad;
 
@@ -112,7 +114,7 @@ namespace UnityEngine
         /// <summary>Every collider whose bounds come within the radius, in the order they were made.</summary>
         public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction) =>
-            new Il2CppReferenceArray<Collider>(GameObject.Live.SelectMany(g => g.Components).OfType<Collider>()
+            new Il2CppReferenceArray<Collider>(GameObject.LiveComponents.OfType<Collider>()
                 .Where(c => Vector3.Distance(c.ClosestPointOnBounds(position), position) <= radius).ToArray());
     }
 
