@@ -70,15 +70,21 @@ namespace Il2CppInterop.Common
 
 namespace Il2CppInterop.Runtime.Runtime
 {
+    [Flags]
+    public enum Il2CppMethodFlags : ushort
+    {
+        METHOD_ATTRIBUTE_ABSTRACT = 0x0400
+    }
+
     /// <summary>A native method info: its code pointer first, then its flags.</summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct Il2CppMethodInfo
     {
         public IntPtr methodPointer;
-        public ushort flags;
+        public Il2CppMethodFlags flags;
 
         /// <summary>A new native method info, as the runtime holds one for each compiled method.</summary>
-        public static unsafe IntPtr Make(IntPtr code, ushort flags)
+        public static unsafe IntPtr Make(IntPtr code, Il2CppMethodFlags flags)
         {
             var info = (Il2CppMethodInfo*)Marshal.AllocHGlobal(sizeof(Il2CppMethodInfo));
             info->methodPointer = code;
@@ -92,7 +98,7 @@ namespace Il2CppInterop.Runtime.Runtime
         private readonly Il2CppMethodInfo* _info;
         internal NativeMethodInfoStruct(Il2CppMethodInfo* info) => _info = info;
         public IntPtr MethodPointer => _info->methodPointer;
-        public ushort Flags => _info->flags;
+        public Il2CppMethodFlags Flags => _info->flags;
     }
 
     public static class UnityVersionHandler

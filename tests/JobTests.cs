@@ -125,7 +125,7 @@ public sealed class JobTests
     private static class Generated
     {
         private static readonly IntPtr SmartPingCode = NativeCode.Pointer(typeof(SmartPingManager).GetMethod("SmartPing")!);
-        private static readonly IntPtr NativeMethodInfoPtr_Abstract_0 = Il2CppMethodInfo.Make(SmartPingCode, 0x400);
+        private static readonly IntPtr NativeMethodInfoPtr_Abstract_0 = Il2CppMethodInfo.Make(SmartPingCode, Il2CppMethodFlags.METHOD_ATTRIBUTE_ABSTRACT);
         private static readonly IntPtr NativeMethodInfoPtr_Inside_0 = Il2CppMethodInfo.Make(SmartPingCode + 4, 0);
         private static readonly IntPtr NativeMethodInfoPtr_Leaf_0 = Il2CppMethodInfo.Make(Marshal.AllocHGlobal(32), 0);
         private static readonly IntPtr NativeMethodInfoPtr_Twin_0 = Il2CppMethodInfo.Make(SmartPingCode, 0);

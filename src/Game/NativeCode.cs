@@ -127,7 +127,7 @@ internal static class NativeCode
         // Flags and MethodPointer are read through UnityVersionHandler because the MethodInfo
         // layout differs between Unity versions.
         var info = UnityVersionHandler.Wrap(native);
-        isAbstract = ((ushort)info.Flags & 0x400) != 0;   // METHOD_ATTRIBUTE_ABSTRACT
+        isAbstract = (info.Flags & Il2CppMethodFlags.METHOD_ATTRIBUTE_ABSTRACT) != 0;
         return info.MethodPointer;
     }
 
