@@ -26,7 +26,7 @@ internal static class PingTargets
         ModLog.StepOnce("overlap", "first cursor OverlapSphere + game ping filters");
         // The instance whose methods are the game's SmartPing filters. A new one is made if the
         // shared __9 is still null.
-        var behaviours = SmartPingManager.__c.__9 ?? new SmartPingManager.__c();
+        var filters = SmartPingManager.__c.__9 ?? new SmartPingManager.__c();
         // ~0 tests every layer and Collide includes triggers, so trigger-only zones can match too.
         Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Collider>? colliders =
             Physics.OverlapSphere(center, radius, ~0, QueryTriggerInteraction.Collide);
@@ -43,12 +43,12 @@ internal static class PingTargets
             {
                 // The && chain stops at the first filter that rejects. _b__19_3 maps the collider
                 // to the NetworkObject that is then checked and pinged.
-                isCandidate = behaviours._SmartPing_b__19_0(c) &&
-                              behaviours._SmartPing_b__19_1(c) && behaviours._SmartPing_b__19_2(c);
+                isCandidate = filters._SmartPing_b__19_0(c) &&
+                              filters._SmartPing_b__19_1(c) && filters._SmartPing_b__19_2(c);
                 if (isCandidate)
                 {
-                    candidate = behaviours._SmartPing_b__19_3(c);
-                    isCandidate = candidate != null && behaviours._SmartPing_b__19_4(candidate);
+                    candidate = filters._SmartPing_b__19_3(c);
+                    isCandidate = candidate != null && filters._SmartPing_b__19_4(candidate);
                 }
             }
             catch (Exception e)
