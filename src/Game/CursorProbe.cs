@@ -1,6 +1,5 @@
 using Il2CppInterop.Runtime;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using SpellBrigadeMousePing.Core;
 
 using CoreVec3 = SpellBrigadeMousePing.Core.Vec3;

@@ -1,6 +1,4 @@
 using UnityEngine;
-using Il2CppInterop.Runtime.Injection;
-using SpellBrigadeMousePing.Core;
 
 namespace SpellBrigadeMousePing.Game;
 

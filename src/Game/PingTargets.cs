@@ -1,6 +1,5 @@
 using UnityEngine;
 using Unity.Netcode;
-using Il2CppInterop.Runtime.Injection;
 using SpellBrigadeMousePing.Core;
 
 using CoreVec3 = SpellBrigadeMousePing.Core.Vec3;
